@@ -12,7 +12,7 @@ using System.Windows.Media.Animation;
 using GalaSoft.MvvmLight.Messaging;
 using Module.Config.ViewModel;
 using Module.Config.ViewModel.Modules;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Microsoft.Win32;
 
 namespace Module.Config

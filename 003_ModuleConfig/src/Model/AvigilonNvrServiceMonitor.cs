@@ -157,7 +157,7 @@ namespace Module.Config.Model
                             password = "";
 
                         var loginResult = m_nvr.Login(config.Username, password);
-                        if (loginResult != LoginResult.Success)
+                        if (loginResult != LoginResult.Successful)
                         {
                             throw new Exception("Failed to log in to NVR!");
                         }
@@ -228,7 +228,7 @@ namespace Module.Config.Model
                     password = "";
 
                 var loginResult = m_nvr.Login(m_config.Username, password);
-                if (loginResult != LoginResult.Success)
+                if (loginResult != LoginResult.Successful)
                 {
                     LOG.INFO(@"Failed to log in to the Avigilon Server. Please confirm Site Name, Username and Password on the Avigilon NVR tab.");
                 }

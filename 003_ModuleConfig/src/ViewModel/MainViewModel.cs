@@ -9,7 +9,7 @@ namespace Module.Config.ViewModel
     using GalaSoft.MvvmLight.Messaging;
     using Module.Config.ViewModel.Modules;
     using Module.Valvoro.Core;
-    using Microsoft.Practices.ServiceLocation;
+    using CommonServiceLocator;
 
     public class MainViewModel : ViewModelBase
     {

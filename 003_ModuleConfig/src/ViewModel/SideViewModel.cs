@@ -1,7 +1,7 @@
 using System.Collections.ObjectModel;
 using GalaSoft.MvvmLight;
 using Module.Config.ViewModel.Modules;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 namespace Module.Config.ViewModel
 {

@@ -2,7 +2,7 @@ namespace Module.Config.ViewModel
 {
     using GalaSoft.MvvmLight;
     using GalaSoft.MvvmLight.Ioc;
-    using Microsoft.Practices.ServiceLocation;
+    using CommonServiceLocator;
     using Module.Config.Model;
     using Module.Config.ViewModel.Modules;
     

@@ -49,7 +49,7 @@ namespace Pridavan.Base.Core
         }
 
         // Dispose
-        void IDisposable.Dispose()
+        public void Dispose()
         {
             LOG.DEBUG("Disposing {0}", GetType().FullName);
             using (SyncRoot.Enter())

@@ -270,7 +270,7 @@ namespace Module.Config.ViewModel.Modules
 
             // Seeded with the one sub-type allowed for REDSCAN; setting NewSensorType below calls
             // SetSubTypes, which replaces this list.
-            SubTypes = new ObservableCollection<string> { RedSensorSubNames.Values[RedSensorSubType.NODE0] };
+            SubTypes = new ObservableCollection<string> { RedSensorSubNames.Values[RedSensorSubType.REC] };
             // Copies the loaded sensors into a new collection, so later adds and deletes change
             // this list and m_config.Sensors separately.
             Sensors = new ObservableCollection<RedSensor>(m_config.Sensors);
@@ -461,16 +461,16 @@ namespace Module.Config.ViewModel.Modules
             switch (NewSensorType)
             {
                 case "REDSCAN":
-                    SubTypes.Add(RedSensorSubNames.Values[RedSensorSubType.NODE0]);
-                    NewSubType = RedSensorSubNames.Values[RedSensorSubType.NODE0];
+                    SubTypes.Add(RedSensorSubNames.Values[RedSensorSubType.REC]);
+                    NewSubType = RedSensorSubNames.Values[RedSensorSubType.REC];
                     SubTypeEnabled = false;
                     break;
                 case "PIE-1":
-                    SubTypes.Add(RedSensorSubNames.Values[RedSensorSubType.NODE1]);
-                    SubTypes.Add(RedSensorSubNames.Values[RedSensorSubType.NODE2]);
-                    SubTypes.Add(RedSensorSubNames.Values[RedSensorSubType.NODE3]);
-                    SubTypes.Add(RedSensorSubNames.Values[RedSensorSubType.NODE4]);
-                    NewSubType = RedSensorSubNames.Values[RedSensorSubType.NODE1];
+                    SubTypes.Add(RedSensorSubNames.Values[RedSensorSubType.SIP]);
+                    SubTypes.Add(RedSensorSubNames.Values[RedSensorSubType.FD]);
+                    SubTypes.Add(RedSensorSubNames.Values[RedSensorSubType.RBM]);
+                    SubTypes.Add(RedSensorSubNames.Values[RedSensorSubType.TAMP]);
+                    NewSubType = RedSensorSubNames.Values[RedSensorSubType.SIP];
                     SubTypeEnabled = true;
                     break;
                 // For any other type the list is left empty, and NewSubType and SubTypeEnabled

@@ -5,10 +5,8 @@ using System.ComponentModel;
 using Module.Interface;
 using Module.Valvoro.Core;
 
-using Pridavan.Base.Configuration;
 using Pridavan.Base.Core;
 using Pridavan.Base.Logging;
-using Pridavan.Base.Threading;
 
 namespace Module.Valvoro
 {
