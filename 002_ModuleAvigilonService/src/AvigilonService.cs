@@ -15,7 +15,7 @@ namespace Module.AvigilonService
     //===========================================================================================
     public class AvigilonService : IEventService
     {
-        private const string SERVICE_ID = "{5B23B5B3-E29C-4685-B0E6-02using Pridavan.Base.Logging;E24EDBD2F4}";
+        private const string SERVICE_ID = "{5B23B5B3-E29C-4685-B0E6-02E24EDBD2F4}";
         private const string SERVICE_NAME = "Avigilon Control Center Alarm Service";
         private const string SERVICE_DESC = "Service to relay alarms in to ACC";
 

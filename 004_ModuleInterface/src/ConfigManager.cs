@@ -111,8 +111,8 @@ namespace Module.Interface
             mConfigs.Clear();
 
             var assembly = Assembly.GetEntryAssembly();
-            // Turns the CodeBase URI into a plain path so the folder name can be extracted.
-            var location = assembly.CodeBase.Replace("file:///", "");
+            // Turns the CodeBase URI into a local path so the folder name can be extracted.
+            var location = new Uri(assembly.CodeBase).LocalPath;
             location = Path.GetDirectoryName(location);
 
             // Reflection-only loads do not resolve dependencies automatically; without this

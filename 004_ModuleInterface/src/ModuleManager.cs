@@ -140,7 +140,7 @@ namespace Module.Interface
             mModules.Clear();
 
             var assembly = Assembly.GetEntryAssembly();
-            var location = assembly.CodeBase.Replace("file:///", "");
+            var location = new Uri(assembly.CodeBase).LocalPath;
             location = Path.GetDirectoryName(location);
 
             // Needed so GetTypes can resolve referenced assemblies in the reflection-only context.

@@ -45,8 +45,8 @@ namespace Valvoro.Server
             
             // Initialise Modules
             m_regActions = new Dictionary<string, List<IEventModule>>();
-            // Stays empty after construction. Services are added to it only when they raise
-            // OnStateChanged.
+            // Services are added to it only when they raise OnStateChanged, which they may do
+            // while they initialise, so they are subscribed before Initialise.
             m_regEvents = new Dictionary<string, List<IEventService>>();
             m_modules = ModuleManager.Instance.Modules;
             foreach (IEventModule module in m_modules)
@@ -89,9 +89,9 @@ namespace Valvoro.Server
                 LOG.DEBUG("Service Name : {0}, Desc : {1}", service.Name, service.Description);
                 try
                 {
-                    service.Initialise(config);
                     service.OnModuleAction += new Action<IEventService, ModuleAction>(service_OnModuleAction);
                     service.OnStateChanged += new Action<IEventService>(service_OnStateChanged);
+                    service.Initialise(config);
                 }
                 catch (Exception e)
                 {
