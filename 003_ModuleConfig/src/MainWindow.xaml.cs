@@ -36,6 +36,9 @@ namespace Module.Config
                 msg.ProcessCallback(result);
             });
 
+            // Plain text notices, such as an invalid restore file
+            Messenger.Default.Register<string>(this, (msg) => MessageBox.Show(msg));
+
             //Registering view-related instances
             Messenger.Default.Register<NotificationMessageAction<string>>(this, (msg) =>
             {

@@ -9,7 +9,7 @@ namespace Module.Config.Views.Modules
     {
         public AvigilonView()
         {
-            // Loads the markup; the view currently has only an empty grid.
+            // Loads the markup.
             this.InitializeComponent();
         }
     }
