@@ -82,15 +82,17 @@ namespace Pridavan.Base.Core
                 // waits until a Remove sets the signal and then loops to recheck.
                 if (cnt >= this.MaxSize)
                 {
+                    // Clear replaces the source after cancelling it, so the one waited on is kept.
+                    var cancel = this.mCancel;
                     try
                     {
-                        this.mSignal.Wait(this.mCancel.Token);
+                        this.mSignal.Wait(cancel.Token);
                     }
                     catch { }
 
                     // When the wait ends with the current source cancelled, Add returns without
                     // enqueuing, so the item is dropped.
-                    if (this.mCancel.IsCancellationRequested)
+                    if (cancel.IsCancellationRequested)
                     {
                         return;
                     }

@@ -95,14 +95,16 @@ namespace Pridavan.Base.Core
                 // can run in the meantime. The loop repeats the check after each wake-up.
                 if (cnt <= 0)
                 {
+                    // Clear replaces the source after cancelling it, so the one waited on is kept.
+                    var cancel = this.mCancel;
                     try
                     {
                         // Wait until there is an item to retreive
-                        this.mSignal.Wait(this.mCancel.Token);
+                        this.mSignal.Wait(cancel.Token);
                     }
                     catch { }
 
-                    if (this.mCancel.IsCancellationRequested)
+                    if (cancel.IsCancellationRequested)
                     {
                         return default(T);
                     }

@@ -1,6 +1,7 @@
 /*
  * Stream-socket connection that either connects to a remote IPv4 endpoint in its constructor or
- * wraps a socket that is already connected. It sends byte arrays through SendTo.
+ * wraps a socket that is already connected. It sends byte arrays over the connection, or through
+ * SendTo to a given endpoint.
  */
 using System;
 using System.Net.Sockets;
@@ -36,18 +37,19 @@ namespace Pridavan.Base.Networking
 
         public void Send(byte[] buffer, int offset, int count)
         {
-            this.mSocket.SendTo(buffer, this.mRemote);
+            this.mSocket.Send(buffer, offset, count, SocketFlags.None);
         }
 
         public void SendTo(NetAddress remote, byte[] buffer, int offset, int count)
         {
-            this.mSocket.SendTo(buffer, remote);
+            this.mSocket.SendTo(buffer, offset, count, SocketFlags.None, remote);
         }
 
         protected override void Dispose(bool disposing)
         {
             try
             {
+                this.mSocket.Close();
             }
             finally
             {

@@ -39,18 +39,19 @@ namespace Pridavan.Base.Networking
 
         public void Send(byte[] buffer, int offset, int count)
         {
-            this.mSocket.SendTo(buffer, this.mRemote);
+            this.mSocket.SendTo(buffer, offset, count, SocketFlags.None, this.mRemote);
         }
 
         public void SendTo(NetAddress remote, byte[] buffer, int offset, int count)
         {
-            this.mSocket.SendTo(buffer, remote);
+            this.mSocket.SendTo(buffer, offset, count, SocketFlags.None, remote);
         }
 
         protected override void Dispose(bool disposing)
         {
             try
             {
+                this.mSocket.Close();
             }
             finally
             {
