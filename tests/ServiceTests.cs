@@ -66,7 +66,7 @@ $@"<RedConfig>
             string built = Path.GetFullPath(Path.Combine(here, "../../../../007_ValvoroService/bin",
                                                          new DirectoryInfo(here).Parent.Name, "net48"));
             string dir = NewFolder();
-            foreach (string file in Directory.GetFiles(built))
+            foreach (string file in Directory.GetFiles(built).Where(f => !f.EndsWith("AvigilonDotNet.Record.txt")))
                 File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
 
             string conf = Path.Combine(dir, "conf");
@@ -106,6 +106,8 @@ $@"<RedConfig>
                         catch (SocketException) { }
                     }
                     Assert.NotEmpty(Record(dir));
+                    // Apart in time, so that TCP does not join the strings into one read.
+                    Thread.Sleep(500);
                     send("RLS001 CL");
                     Thread.Sleep(1000);
                     File.Delete(Path.Combine(dir, "AvigilonDotNet.Record.txt"));
@@ -125,6 +127,7 @@ $@"<RedConfig>
                         Process.Start("kill", File.ReadAllText(Path.Combine(dir, "lock")).Trim()).WaitForExit();
                     Assert.True(service.WaitForExit(30000), "the service did not stop");
                     Assert.Contains("Shutting Down Service", File.ReadAllText(Path.Combine(dir, "log.txt")));
+                    Directory.Delete(dir, true);
                 }
             }
         }
