@@ -67,9 +67,9 @@ namespace Valvoro.Tests
 
     public class ConnectionTests
     {
-        static int FreePort(SocketType type, ProtocolType protocol)
+        static int FreeUdpPort()
         {
-            using (var s = new Socket(AddressFamily.InterNetwork, type, protocol))
+            using (var s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
             {
                 s.Bind(new IPEndPoint(IPAddress.Loopback, 0));
                 return ((IPEndPoint)s.LocalEndPoint).Port;
@@ -79,7 +79,7 @@ namespace Valvoro.Tests
         [Fact]
         public void UdpConn_SendsAndReceivesOnLoopbackUntilDisposed()
         {
-            int portA = FreePort(SocketType.Dgram, ProtocolType.Udp), portB = FreePort(SocketType.Dgram, ProtocolType.Udp);
+            int portA = FreeUdpPort(), portB = FreeUdpPort();
             var a = new UdpConn("a", new NetAddress("127.0.0.1", portA), new NetAddress("127.0.0.1", portB));
             var b = new UdpConn("b", new NetAddress("127.0.0.1", portB), new NetAddress("127.0.0.1", portA));
             var got = new BlockingCollection<string>();
@@ -396,13 +396,10 @@ namespace Valvoro.Tests
             File.Delete(file);
         }
     }
-}
 
-namespace Valvoro.Tests
-{
     static class Waiting
     {
-        public static T Next<T>(this System.Collections.Concurrent.BlockingCollection<T> items)
+        public static T Next<T>(this BlockingCollection<T> items)
         {
             Assert.True(items.TryTake(out T item, 5000), "nothing came");
             return item;
