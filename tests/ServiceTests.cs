@@ -57,7 +57,7 @@ $@"<RedConfig>
 
         /// <summary>
         /// Runs the built service under mono-service from a copy of its folder, sends status
-        /// strings through <paramref name="send"/>, stops it through its lock file and returns what
+        /// strings through the sender that <paramref name="connect"/> opens, stops it through its lock file and returns what
         /// the recorder stand-in recorded after the service was seen relaying.
         /// </summary>
         static string[] RunService(string protocol, int port, Func<Action<string>> connect)
