@@ -84,8 +84,14 @@ namespace Valvoro.Tests
             var b = new UdpConn("b", new NetAddress("127.0.0.1", portB), new NetAddress("127.0.0.1", portA));
             var got = new BlockingCollection<string>();
             b.Receive((sender, buffer, time) =>
-                got.Add(((IPEndPoint)sender).Port + " " + Encoding.ASCII.GetString(buffer.Data, 0, buffer.Length)));
+            {
+                string text = Encoding.ASCII.GetString(buffer.Data, 0, buffer.Length);
+                if (text == "bad")
+                    throw new FormatException(text);
+                got.Add(((IPEndPoint)sender).Port + " " + text);
+            });
 
+            a.Send(Encoding.ASCII.GetBytes("bad"), 0, 3);
             a.Send(Encoding.ASCII.GetBytes("xhellox"), 1, 5);
             Assert.Equal(portA + " hello", got.Next());
             a.SendTo(new NetAddress("127.0.0.1", portB), Encoding.ASCII.GetBytes("again"), 0, 5);
@@ -117,6 +123,9 @@ namespace Valvoro.Tests
             Assert.Equal("ack", replies.Next());
 
             client.Dispose();
+            Assert.Equal("", got.Next());
+            Thread.Sleep(300);
+            Assert.Empty(got);
             server.Dispose();
             listener.Stop();
             Assert.Throws<SocketException>(() => new TcpConn("refused", remote));

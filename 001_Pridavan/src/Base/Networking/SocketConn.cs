@@ -2,8 +2,9 @@
  * Abstract socket connection that runs a continuous asynchronous receive loop. Receive(handler)
  * stores the callback and posts BeginReceiveFrom. Each completion passes the sender, a VDataBuffer
  * of the bytes read and the UTC time to the handler, then posts the next receive while mReceiving
- * is set. Subclasses must create mSocket before Receive is called, and disposing clears mReceiving
- * so no further receive is posted.
+ * is set, until a stream socket reads 0 bytes because its peer closed. Subclasses must create
+ * mSocket before Receive is called, and disposing clears mReceiving so no further receive is
+ * posted.
  */
 using System;
 using System.Net;
@@ -59,19 +60,39 @@ namespace Pridavan.Base.Networking
                 if (mHandler != null)
                 {
                     VDataBuffer payload = new VDataBuffer(buff, read);
-                    mHandler(remote, payload, DateTime.UtcNow);
+                    try
+                    {
+                        mHandler(remote, payload, DateTime.UtcNow);
+                    }
+                    catch (Exception ex)
+                    {
+                        // A failing handler loses only this read, so the loop goes on.
+                        LOG.ERROR("Failed to handle data received from socket", ex);
+                    }
                 }
 
-                if (mReceiving)
+                if (mReceiving && (read > 0 || mSocket.SocketType == SocketType.Dgram))
                 {
                     Receive();
                 }
             }
             catch (Exception ex)
             {
-                // Any failure here, including one thrown by the handler, ends the loop, because no
-                // further receive is posted.
                 LOG.ERROR("Failed to receive from socket", ex);
+
+                // On a datagram socket a reset only reports that an earlier send found no
+                // listener, so receiving goes on. Any other failure ends the loop.
+                if (mReceiving && mSocket.SocketType == SocketType.Dgram && (ex as SocketException)?.SocketErrorCode == SocketError.ConnectionReset)
+                {
+                    try
+                    {
+                        Receive();
+                    }
+                    catch (Exception again)
+                    {
+                        LOG.ERROR("Failed to receive from socket", again);
+                    }
+                }
             }
         }
 
