@@ -177,6 +177,18 @@ namespace Valvoro.Tests
             q.Clear();
             Assert.True(waiting.Wait(5000));
             Assert.Null(waiting.Result);
+
+            for (int i = 0; i < 5; i++)
+            {
+                var three = new BlockingReadQueue<string>(3);
+                var readers = Enumerable.Range(0, 3).Select(_ => new Thread(() => three.Remove())).ToList();
+                readers.ForEach(t => t.Start());
+                Thread.Sleep(5);
+                three.Add("e");
+                three.Add("f");
+                three.Add("g");
+                Assert.True(readers.All(t => t.Join(2000)), "a reader waits with items queued");
+            }
         }
     }
 

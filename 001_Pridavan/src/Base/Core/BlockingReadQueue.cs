@@ -2,8 +2,7 @@
  * Bounded FIFO queue that blocks readers instead of writers. Add never waits and drops the item
  * once MaxSize is reached, while Remove waits on a ManualResetEventSlim until an item is present
  * or the CancellationToken that Clear cancels fires. Add sets the signal after every enqueue and
- * Remove resets it on each dequeue. A reader that finds items left after such a reset still
- * proceeds, because the loop checks the count under the lock before it waits.
+ * Remove resets it when it takes the last item, so a reader that waits with items left is woken.
  */
 using System;
 using System.Collections.Generic;
@@ -118,7 +117,10 @@ namespace Pridavan.Base.Core
                 // between the wait and this lock. In that case default(T) is returned.
                 if (this.mQueue.Count > 0)
                 {
-                    this.mSignal.Reset();
+                    if (this.mQueue.Count == 1)
+                    {
+                        this.mSignal.Reset();
+                    }
                     return this.mQueue.Dequeue();
                 }
 
