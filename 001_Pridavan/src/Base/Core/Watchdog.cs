@@ -4,7 +4,8 @@
  * CheckTimeout. Once the elapsed time exceeds its duration, the watcher invokes the shared
  * OnWatcherTimeout callback with its token and info. RefreshWatcher restarts the stopwatch, and
  * RemoveWatcher deactivates and cancels the watcher before dropping it from the token-keyed
- * dictionary. Add, refresh and remove log their failures rather than throwing.
+ * dictionary. Add, refresh and remove change the dictionary under its lock, and log their
+ * failures rather than throwing.
  */
 using System;
 using System.Collections.Concurrent;
@@ -67,14 +68,17 @@ namespace Pridavan.Base.Core
         {
             try
             {
-                if (m_watchlist.ContainsKey(token))
+                lock (m_watchlist)
                 {
-                    LOG.ERROR("Already exists! Token = {0}", token);
-                    return;
-                }
+                    if (m_watchlist.ContainsKey(token))
+                    {
+                        LOG.ERROR("Already exists! Token = {0}", token);
+                        return;
+                    }
 
-                Watcher watcher = new Watcher(token, info, timeout, this.OnWatcherTimeout);
-                m_watchlist.Add(token, watcher);
+                    Watcher watcher = new Watcher(token, info, timeout, this.OnWatcherTimeout);
+                    m_watchlist.Add(token, watcher);
+                }
             }
             catch
             {
@@ -89,10 +93,13 @@ namespace Pridavan.Base.Core
         {
             try
             {
-                if (m_watchlist.ContainsKey(token))
+                lock (m_watchlist)
                 {
-                    Watcher wtc = m_watchlist[token];
-                    wtc.Reset();
+                    if (m_watchlist.ContainsKey(token))
+                    {
+                        Watcher wtc = m_watchlist[token];
+                        wtc.Reset();
+                    }
                 }
             }
             catch
@@ -109,21 +116,24 @@ namespace Pridavan.Base.Core
         {
             try
             {
-                if (!m_watchlist.ContainsKey(token))
+                lock (m_watchlist)
                 {
-                    LOG.ERROR("Watcher does not exist! Token = {0}", token);
-                }
+                    if (!m_watchlist.ContainsKey(token))
+                    {
+                        LOG.ERROR("Watcher does not exist! Token = {0}", token);
+                    }
 
-                // Remove runs in finally, so the entry leaves the dictionary even if cancelling
-                // throws.
-                try
-                {
-                    Watcher wtc = m_watchlist[token];
-                    wtc.Cancel();
-                }
-                finally
-                {
-                    m_watchlist.Remove(token);
+                    // Remove runs in finally, so the entry leaves the dictionary even if
+                    // cancelling throws.
+                    try
+                    {
+                        Watcher wtc = m_watchlist[token];
+                        wtc.Cancel();
+                    }
+                    finally
+                    {
+                        m_watchlist.Remove(token);
+                    }
                 }
             }
             catch
