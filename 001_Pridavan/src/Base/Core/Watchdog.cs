@@ -40,14 +40,12 @@ namespace Pridavan.Base.Core
 
         /// <summary>
         /// Called from each watcher's periodic task. When no subscriber is attached the event is
-        /// null, and the timeout is dropped silently.
+        /// null, and the timeout is dropped silently. The event is read once, so a subscriber that
+        /// leaves in the meantime cannot make it null between the check and the call.
         /// </summary>
         private void OnWatcherTimeout(string token, string info)
         {
-            if ( m_watchTimeout != null )
-            {
-                m_watchTimeout.Invoke(token, info);
-            }
+            m_watchTimeout?.Invoke(token, info);
         }
 
         #region Property Events
