@@ -300,6 +300,8 @@ namespace Valvoro.Tests
                 w.Write(Small.A);
                 w.Write(Large.B);
                 w.Write(new byte[] { 9, 8, 7 }, 1, 2);
+                w.Write(true);
+                w.Write('A');
                 byte[] buf = w.GetBuffer();
                 Assert.Equal(order == Endian.Big ? new byte[] { 0, 0, 1, 2 } : new byte[] { 2, 1, 0, 0 }, buf.Take(4));
                 Assert.Equal(order == Endian.Big ? new byte[] { 1, 2, 3, 4 } : new byte[] { 4, 3, 2, 1 }, buf.Skip(7).Take(4));
@@ -310,8 +312,10 @@ namespace Valvoro.Tests
                 Assert.Equal(Small.A, r.Read<Small>());
                 Assert.Equal(Large.B, r.Read<Large>());
                 Assert.Equal(new byte[] { 8, 7 }, r.Read(2));
+                Assert.True(r.Read<bool>());
+                Assert.Equal('A', r.Read<char>());
                 Assert.Throws<ArgumentException>(() => r.Read(1));
-                Assert.Equal(13, r.Index);
+                Assert.Equal(16, r.Index);
             }
         }
 

@@ -2,8 +2,8 @@
  * Sequential reader over a byte array that keeps a read position and converts fixed-size values
  * between the buffer's declared byte order and the machine's. Every read copies bytes at the
  * position and advances it under a private SafeLock. Read<T> then reverses the bytes when the two
- * orders differ and marshals them into T. Checksum feeds bytes already consumed to a caller's
- * callback, and Reset rewinds to the start.
+ * orders differ and copies a primitive, or marshals any other type, into T. Checksum feeds bytes
+ * already consumed to a caller's callback, and Reset rewinds to the start.
  */
 using System;
 using System.Linq;
@@ -107,10 +107,13 @@ namespace Pridavan.Utility
         {
             // Calculate our size
             int len = 0;
-            // Enums are sized by their underlying type, so an int-backed enum reads 4 bytes; other
-            // types use their marshalled size.
+            // Enums are sized by their underlying type, so an int-backed enum reads 4 bytes.
+            // Primitives take their managed size, as NetworkWriter writes them (1 byte for a bool,
+            // 2 for a char); other types use their marshalled size.
             if (typeof(T).IsEnum)
                 len = Marshal.SizeOf(Enum.GetUnderlyingType(typeof(T)));
+            else if (typeof(T).IsPrimitive)
+                len = Buffer.ByteLength(new T[1]);
             else
                 len = Marshal.SizeOf(typeof(T));
 
@@ -138,6 +141,12 @@ namespace Pridavan.Utility
                 if (typeof(T).IsEnum)
                 {
                     return (T)Marshal.PtrToStructure(pinnedPacket.AddrOfPinnedObject(), Enum.GetUnderlyingType(typeof(T)));
+                }
+                else if (typeof(T).IsPrimitive)
+                {
+                    T[] value = new T[1];
+                    Buffer.BlockCopy(buff, 0, value, 0, len);
+                    return value[0];
                 }
                 else
                 {
