@@ -129,8 +129,8 @@ namespace Pridavan.Base.Core
         }
 
         /// <summary>
-        /// Only the disposing path does work: it cancels and releases the token source and then
-        /// clears the field.
+        /// Only the disposing path does work: it cancels and releases the token source, releases
+        /// the signal, and then clears the field.
         /// </summary>
         private void InternalDispose(bool disposing)
         {
@@ -144,6 +144,7 @@ namespace Pridavan.Base.Core
                         this.mCancel.Cancel();
                         this.mCancel.Dispose();
                     }
+                    this.mSignal.Dispose();
                 }
                 catch { }
                 finally
