@@ -97,9 +97,13 @@ namespace Pridavan.Base.Networking
             }
             catch (Exception ex)
             {
-                // Every setup failure is logged and rethrown, so the constructor fails and no
-                // connection object is returned.
+                // Every setup failure is logged, the socket is closed and the failure rethrown, so
+                // the constructor fails and no connection object is returned.
                 LOG.ERROR("Faile to start listening on socket", ex);
+                if (mSocket != null)
+                {
+                    mSocket.Close();
+                }
                 throw ex;
             }
         }
