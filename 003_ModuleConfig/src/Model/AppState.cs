@@ -128,32 +128,36 @@ namespace Module.Config.Model
             var message = "Restore successful. Please close and reopen program.";
             if (string.IsNullOrEmpty(restoreFile))
             {
+                // No file was chosen, so nothing is extracted and the dialog says so.
                 message = "Restore failure - bad filename";
             }
-
             // A file that isn't a zip archive throws to the caller instead of producing a dialog.
-            if (!ZipFile.IsZipFile(restoreFile))
+            else if (!ZipFile.IsZipFile(restoreFile))
             {
                 throw new Exception("Invalid zip file");
             }
-            using (var zip = new ZipFile(restoreFile))
+            else
             {
-                try
+                using (var zip = new ZipFile(restoreFile))
                 {
-                    // Entries are written into AppFolder under their stored names, replacing
-                    // existing files, so an archive from BackupConfig replaces both settings
-                    // files.
-                    zip.ExtractAll(this.AppFolder, ExtractExistingFileAction.OverwriteSilently);
-                }
-                catch (Exception ex)
-                {
-                    LOG.WARN("RestoreConfig", ex);
-                    message = "Restore failure - please try again";
+                    try
+                    {
+                        // Entries are written into AppFolder under their stored names, replacing
+                        // existing files, so an archive from BackupConfig replaces both settings
+                        // files.
+                        zip.ExtractAll(this.AppFolder, ExtractExistingFileAction.OverwriteSilently);
+                    }
+                    catch (Exception ex)
+                    {
+                        LOG.WARN("RestoreConfig", ex);
+                        message = "Restore failure - please try again";
+                    }
                 }
             }
 
-            // The dialog is sent on both success and extraction failure; OnConfigChanged is not
-            // raised here, and the message asks the user to reopen the program instead.
+            // The dialog is sent on success, on a missing file name and on extraction failure;
+            // OnConfigChanged is not raised here, and the message asks the user to reopen the
+            // program instead.
             var dm = new DialogMessage(
                                 message,
                                 null)
