@@ -3,7 +3,8 @@
  * machine-wide application data directory, and packs both into a zip archive or unpacks an archive
  * over that folder. Loads fall back to fresh default objects on any failure. Saves return the
  * result of ModuleConfig.Save and then notify OnConfigChanged subscribers. Restore reports its
- * outcome to the user by sending an MVVM Light DialogMessage, not through a return value.
+ * outcome, and Backup its failure, to the user by sending an MVVM Light DialogMessage, not through
+ * a return value.
  */
 namespace Module.Config.Model
 {
@@ -116,9 +117,14 @@ namespace Module.Config.Model
                 }
                 catch (Exception ex)
                 {
-                    // Any failure, such as a missing settings file, is only logged, and the caller
-                    // gets no sign that no archive was written.
+                    // Any failure, such as a missing settings file, is logged and shown to the
+                    // user, since no archive was written.
                     LOG.WARN("BackupConfig - it is likely that one of the config files is missing", ex);
+                    Messenger.Default.Send(new DialogMessage("Backup failure - one of the config files may be missing", null)
+                    {
+                        Button = MessageBoxButton.OK,
+                        Caption = "Backing up config file",
+                    });
                 }
             }
         }
