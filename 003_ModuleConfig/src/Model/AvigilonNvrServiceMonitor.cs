@@ -297,7 +297,11 @@ namespace Module.Config.Model
 
         public void Dispose()
         {
-            m_waitCancel.Cancel(false);
+            // Null when creating the SDK instance failed in the constructor.
+            if (m_waitCancel != null)
+            {
+                m_waitCancel.Cancel(false);
+            }
 
             if (m_nvr != null)
             {
