@@ -129,8 +129,14 @@ namespace Module.Config.Model
         /// </summary>
         public void LoginToDifferentNvr(AvigilonConfig config)
         {
+            // The old recorder's handlers are detached, so they don't stack up on a later login.
             if (m_nvr != null)
+            {
                 m_nvr.Logout();
+                m_nvr.AlarmAdd -= m_nvr_AlarmAdd;
+                m_nvr.AlarmRemove -= m_nvr_AlarmRemove;
+                m_nvr.NvrReady -= m_nvr_NvrReady;
+            }
 
             try
             {
