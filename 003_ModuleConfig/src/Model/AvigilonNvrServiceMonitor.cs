@@ -29,7 +29,7 @@ namespace Module.Config.Model
         private IAvigilonControlCenter m_acc;
         private INvr m_nvr;
         /// <summary>
-        /// Keyed by alarm name, so names must be unique: Dictionary.Add throws on a repeated key.
+        /// Keyed by alarm name; of alarms that share a name, the first one seen is kept.
         /// </summary>
         private Dictionary<string, IAlarm> m_alarms;
         private AvigilonConfig m_config;
@@ -124,8 +124,8 @@ namespace Module.Config.Model
 
         /// <summary>
         /// Logs out of the current recorder, scans the SDK's recorders for an exact, case-sensitive
-        /// name match and logs in. Any failure, whether a wrong name, a failed login or a duplicate
-        /// alarm name, reaches the caller as one exception with a fixed message.
+        /// name match and logs in. Any failure, whether a wrong name or a failed login, reaches the
+        /// caller as one exception with a fixed message.
         /// </summary>
         public void LoginToDifferentNvr(AvigilonConfig config)
         {
@@ -180,9 +180,9 @@ namespace Module.Config.Model
                         this.m_alarms.Clear();
                         foreach (var alarm in m_nvr.Alarms)
                         {
-                            // A repeated alarm name makes Add throw, which ends in the catch below
-                            // as an invalid-name error.
-                            m_alarms.Add(alarm.Name, alarm);
+                            // The first alarm seen for each name is kept, as in m_nvr_AlarmAdd.
+                            if (!m_alarms.ContainsKey(alarm.Name))
+                                m_alarms.Add(alarm.Name, alarm);
                         }
 
                         nvrFound = true;
@@ -285,7 +285,9 @@ namespace Module.Config.Model
                 this.m_alarms.Clear();
                 foreach (var alarm in m_nvr.Alarms)
                 {
-                    m_alarms.Add(alarm.Name, alarm);
+                    // The first alarm seen for each name is kept, as in m_nvr_AlarmAdd.
+                    if (!m_alarms.ContainsKey(alarm.Name))
+                        m_alarms.Add(alarm.Name, alarm);
                 }
                 // Raised after every rebuild, even when the resulting list is unchanged.
                 if (OnAlarmsChanged != null) OnAlarmsChanged(this.Alarms);
