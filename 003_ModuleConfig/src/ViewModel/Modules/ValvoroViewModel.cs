@@ -370,8 +370,12 @@ namespace Module.Config.ViewModel.Modules
                     {
                         sensor = new RedSensor { Type = newType, SubType = newSubType, Node = node, Description = "", Address = "" };
                         m_config.Sensors.Add(sensor);
-                        Sensors.Add(sensor);
                         var result = m_state.SaveEventConfig(m_config);
+                        // Only a stored sensor is shown; a failed save is reported instead.
+                        if (result)
+                            Sensors.Add(sensor);
+                        else
+                            DialogHelpers.SaveConfigMessage(false);
                     }
                     else
                     {
@@ -398,10 +402,13 @@ namespace Module.Config.ViewModel.Modules
                                 // Removes every stored sensor with the same node id from a fresh
                                 // load, then saves at once.
                                 var result = m_config.Sensors.RemoveAll(x => x.Node == sens.Node);
-                                // The shown list is updated by reference, so only that exact
-                                // object leaves the view.
-                                Sensors.Remove(sens);
                                 var save = m_state.SaveEventConfig(m_config);
+                                // The shown list is updated by reference, so only that exact
+                                // object leaves the view, and only once the removal is stored.
+                                if (save)
+                                    Sensors.Remove(sens);
+                                else
+                                    DialogHelpers.SaveConfigMessage(false);
                             }
                         })
                         {
