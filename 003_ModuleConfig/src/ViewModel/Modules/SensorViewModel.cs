@@ -423,6 +423,7 @@ namespace Module.Config.ViewModel.Modules
                                   {                                      
 
                                       Mapping.Remove(map);
+                                      Sensor.Mapping.Remove(map);
                                       RedConfig config = m_state.LoadEventConfig();
                                       RedSensor sensor = config.Sensors.FirstOrDefault(s => s.Node == Sensor.Node);
                                       if (sensor != null)
