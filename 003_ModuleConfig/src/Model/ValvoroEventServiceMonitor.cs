@@ -214,8 +214,8 @@ namespace Module.Config.Model
             try
             {
                 var query = "SELECT * FROM Win32_Service WHERE Name='Valvoro Event Service'";
-                var searcher = new ManagementObjectSearcher(query);
-                var services = searcher.Get();
+                using var searcher = new ManagementObjectSearcher(query);
+                using var services = searcher.Get();
                 string startMode = "";
                 // Only the first match is read; if nothing matches, startMode stays empty and the
                 // ServiceController lookup below decides, throwing into the null report if the
