@@ -233,7 +233,7 @@ namespace Module.Config.Model
                     return;
                 }
 
-                var service = new ServiceController("Valvoro Event Service");
+                using var service = new ServiceController("Valvoro Event Service");
                 if (StatusChanged != null) StatusChanged(service.Status);
             }
             catch
