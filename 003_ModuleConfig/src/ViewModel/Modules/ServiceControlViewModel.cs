@@ -161,12 +161,13 @@ namespace Module.Config.ViewModel.Modules
             else
             {
                 // Paused, PausePending and ContinuePending end up here and are treated like an
-                // unknown state.
+                // unknown state, except that restoring is allowed only while paused, not while the
+                // service is changing state.
                 LOG.WARN("ValvoroEventServiceMonitor_StatusChanged unexpected state {0}", status);   
                 Status = "Unknown";
                 CanStart = false;
                 CanStop = false;
-                CanRestoreConfig = true;
+                CanRestoreConfig = status == ServiceControllerStatus.Paused;
             }
         }
 
