@@ -147,21 +147,18 @@ namespace Valvoro.Service
         /// <param name="e"></param>
         private void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
-            // When the runtime is already terminating the process, the event log write is skipped
-            // and only the stop request is made. The cast can give null for a non-Exception
-            // object; the empty catch swallows the resulting failure, so the stop below still
-            // runs.
-            if (!e.IsTerminating)
+            // The exception is written to the event log even when the runtime is terminating the
+            // process, as it does for an exception on a worker thread. The cast can give null for
+            // a non-Exception object; the empty catch swallows the resulting failure, so the stop
+            // below still runs.
+            try
             {
-                try
-                {
-                    Exception exception = e.ExceptionObject as Exception;
+                Exception exception = e.ExceptionObject as Exception;
 
-                    EventLog.WriteEntry(this.ServiceName, String.Format("Valvoro Event Server, Unhandled Exception! {0}",  exception.ToString()), EventLogEntryType.Error);
-                }
-                catch(Exception)
-                { }
+                EventLog.WriteEntry(this.ServiceName, String.Format("Valvoro Event Server, Unhandled Exception! {0}",  exception.ToString()), EventLogEntryType.Error);
             }
+            catch(Exception)
+            { }
 
             foreach (ServiceController svc in ServiceController.GetServices())
             {
