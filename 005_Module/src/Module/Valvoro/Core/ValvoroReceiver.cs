@@ -60,7 +60,8 @@ namespace Module.Valvoro.Core
 
         /// <summary>
         /// If EndAcceptSocket throws, for example after Stop, the exception is swallowed and no
-        /// further accept is posted, so accepting ends.
+        /// further accept is posted, so accepting ends. A connection that fails while it is being
+        /// accepted is a socket error, after which the next accept is still posted.
         /// </summary>
         private void AcceptSocket(IAsyncResult result)
         {
@@ -76,6 +77,16 @@ namespace Module.Valvoro.Core
                 });
 
                 m_listener.BeginAcceptSocket(AcceptSocket, null);
+            }
+            catch (SocketException)
+            {
+                try
+                {
+                    m_listener.BeginAcceptSocket(AcceptSocket, null);
+                }
+                catch
+                {
+                }
             }
             catch
             {
