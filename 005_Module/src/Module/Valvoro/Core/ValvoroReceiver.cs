@@ -130,7 +130,7 @@ namespace Module.Valvoro.Core
                 int recvBytes = recvState.Socket.EndReceiveFrom(result, ref remoteEndPoint);
 
                 // Zero bytes means the peer closed the connection. No new receive is posted and
-                // the socket is not closed here.
+                // the socket is closed.
                 if (recvBytes > 0)
                 {
                     byte[] data = recvState.Data;
@@ -141,6 +141,10 @@ namespace Module.Valvoro.Core
 
                     // Start a new ReceiveFrom operation
                     Receive(recvState);
+                }
+                else
+                {
+                    recvState.Socket.Close();
                 }
             }
             catch (Exception ex)
