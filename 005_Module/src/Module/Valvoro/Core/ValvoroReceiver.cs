@@ -165,10 +165,8 @@ namespace Module.Valvoro.Core
             {
                 RedEvent evt = new RedEvent(text, address);
 
-                if (m_onEvent != null)
-                {
-                    m_onEvent(evt);
-                }
+                // Read once, so a handler removed meanwhile cannot make the call fail.
+                m_onEvent?.Invoke(evt);
             }
         }
 
