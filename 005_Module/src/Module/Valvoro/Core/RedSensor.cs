@@ -168,8 +168,8 @@ namespace Module.Valvoro.Core
         }
 
         /// <summary>
-        /// Logs once and then raises one ModuleEvent for each map. The source name is used only in
-        /// the log.
+        /// Logs once and then raises one ModuleEvent for each map. The source name and the address
+        /// the message came from are used only in the log.
         /// </summary>
         private void RaiseEvents(string source, List<RedMap> maps, string incommingAddress)
         {
@@ -179,7 +179,7 @@ namespace Module.Valvoro.Core
             string alarms = String.Join(", ", alarms_list.ToArray());
             alarms = (alarms.Trim() == "") ? "None" : alarms;
 
-            LOG.INFO("[EVENT] Receive R.E.C=={0}, {1}, Src Addr=={2}, Alarms=={3}", Node, source, Address, alarms);
+            LOG.INFO("[EVENT] Receive R.E.C=={0}, {1}, Src Addr=={2}, Alarms=={3}", Node, source, incommingAddress, alarms);
 
             foreach (var map in maps)
             {
