@@ -214,7 +214,7 @@ namespace Module.Valvoro.Core
                 && this.PingSettings.RetryCount > 0
                 && !string.IsNullOrEmpty(this.PingSettings.Destination))
             {
-                System.Net.NetworkInformation.Ping ping = new System.Net.NetworkInformation.Ping();
+                using System.Net.NetworkInformation.Ping ping = new System.Net.NetworkInformation.Ping();
                 string data = "aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa"; // 32 bytes
                 byte[] buffer = Encoding.ASCII.GetBytes(data);
 
