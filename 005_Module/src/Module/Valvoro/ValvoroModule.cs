@@ -75,6 +75,8 @@ namespace Module.Valvoro
 			}
 			catch (Exception e)
 			{
+				// A receiver started before the failure is released, so a retry can bind again.
+				m_receiver = DisposeObject(m_receiver);
 				throw new Exception("Failed to initialise Valvoro Module!", e);
 			}
 		}
