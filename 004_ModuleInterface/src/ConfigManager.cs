@@ -86,11 +86,11 @@ namespace Module.Interface
 					var assembly = Assembly.LoadFile(provider.Dll);
 					var type = assembly.GetType(provider.Type.FullName);
 					var instance = Activator.CreateInstance(type);
-					// Adds whatever the cast yields, so a failed cast still puts a null entry in
-					// the list.
+					// A type whose interface only matched by name fails the cast and is left out.
 					var module = instance as IEventConfig;
 
-					mActiveConfigs.Add(module);
+					if (module != null)
+						mActiveConfigs.Add(module);
 				}
 				catch
 				{
