@@ -75,7 +75,7 @@ namespace Module.Interface
 
         private void LoadConfigs()
         {
-            // A library that fails to load or construct is skipped silently; one bad add-in does
+            // A library that fails to load or construct is logged and skipped; one bad add-in does
             // not stop the rest.
             mConfigs.ForEach(provider =>
 			{
@@ -92,8 +92,9 @@ namespace Module.Interface
 					if (module != null)
 						mActiveConfigs.Add(module);
 				}
-				catch
+				catch (Exception ex)
 				{
+					LOG.WARN("Cannot load configurator " + provider.Dll, ex);
 				}
 			});
         }
