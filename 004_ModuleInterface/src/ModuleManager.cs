@@ -85,8 +85,8 @@ namespace Module.Interface
 
         private void LoadModules()
         {
-            // Each type is loaded and constructed separately; failures are swallowed so other
-            // modules still load.
+            // Each type is loaded and constructed separately; failures are logged and skipped so
+            // other modules still load, and a type that fails the cast is left out.
             mModules.ForEach(provider =>
 			{
 				try
@@ -98,10 +98,12 @@ namespace Module.Interface
 					var instance = Activator.CreateInstance(type);
 					var module = instance as IEventModule;
 
-					mActiveModules.Add(module);
+					if (module != null)
+						mActiveModules.Add(module);
 				}
-				catch
+				catch (Exception ex)
 				{
+					LOG.WARN("Cannot load module " + provider.Dll, ex);
 				}
 			});
         }
@@ -119,10 +121,12 @@ namespace Module.Interface
 					var instance = Activator.CreateInstance(type);
 					var module = instance as IEventService;
 
-					mActiveServices.Add(module);
+					if (module != null)
+						mActiveServices.Add(module);
 				}
-				catch
+				catch (Exception ex)
 				{
+					LOG.WARN("Cannot load service " + provider.Dll, ex);
 				}
 			});
         }
