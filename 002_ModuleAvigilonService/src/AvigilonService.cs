@@ -217,8 +217,9 @@ namespace Module.AvigilonService
         public void Shutdown()
         {
             // Cancels the wait first so a Shutdown that comes while Initialise is still waiting
-            // ends that wait.
-            m_waitCancel.Cancel(false);
+            // ends that wait. The source is null when Initialise failed before creating it.
+            if (m_waitCancel != null)
+                m_waitCancel.Cancel(false);
             if (m_nvr != null)
                 m_nvr.Logout();
             if (m_acc != null)
