@@ -56,8 +56,9 @@ namespace Valvoro.Server
                 try
                 {
                     // Initialise runs before the event is wired and actions are registered. A
-                    // module that throws is never subscribed, and the rethrow stops construction,
-                    // so later modules and all services are not initialised.
+                    // module that throws is never subscribed, the modules before it are shut down,
+                    // and the rethrow stops construction, so later modules and all services are not
+                    // initialised.
                     module.Initialise(config);
                     module.OnModuleEvent += new Action<IEventModule, ModuleEvent>(module_OnModuleEvent);
                     foreach (string actionName in module.GetActions())
@@ -76,6 +77,16 @@ namespace Valvoro.Server
                 catch (Exception e)
                 {
                     LOG.ERROR("Error Initialising Module : {0}, {1}, {2}", module.Identifier, module.Name, e.ToString());
+                    // The modules started before this one are shut down, since no server is built
+                    // that could release them later.
+                    foreach (IEventModule started in m_modules.TakeWhile(m => m != module))
+                    {
+                        try
+                        {
+                            started.Shutdown();
+                        }
+                        catch { }
+                    }
                     throw e;
                 }
             }
