@@ -136,8 +136,9 @@ namespace Module.Valvoro.Core
                     byte[] data = recvState.Data;
                     VDataBuffer buffer = new VDataBuffer(data, recvBytes);
                     
-                    // This runs on an I/O thread, so event handlers run there too.
-                    ReceiveData(remoteEndPoint, buffer, DateTime.UtcNow);
+                    // This runs on an I/O thread, so event handlers run there too. A stream socket
+                    // leaves remoteEndPoint unset, so the sender is the connection's peer.
+                    ReceiveData(recvState.Socket.RemoteEndPoint, buffer, DateTime.UtcNow);
 
                     // Start a new ReceiveFrom operation
                     Receive(recvState);
