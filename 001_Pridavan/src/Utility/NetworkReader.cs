@@ -134,6 +134,14 @@ namespace Pridavan.Utility
             if (!sameEndian)
                 Array.Reverse(buff);
 
+            // A primitive is copied straight into T, so its buffer needs no pinning.
+            if (typeof(T).IsPrimitive)
+            {
+                T[] value = new T[1];
+                Buffer.BlockCopy(buff, 0, value, 0, len);
+                return value[0];
+            }
+
             // Actually puck the bits out to the reveiver buffer
             var pinnedPacket = System.Runtime.InteropServices.GCHandle.Alloc(buff, System.Runtime.InteropServices.GCHandleType.Pinned);
             try
@@ -141,12 +149,6 @@ namespace Pridavan.Utility
                 if (typeof(T).IsEnum)
                 {
                     return (T)Marshal.PtrToStructure(pinnedPacket.AddrOfPinnedObject(), Enum.GetUnderlyingType(typeof(T)));
-                }
-                else if (typeof(T).IsPrimitive)
-                {
-                    T[] value = new T[1];
-                    Buffer.BlockCopy(buff, 0, value, 0, len);
-                    return value[0];
                 }
                 else
                 {
