@@ -132,9 +132,9 @@ namespace Pridavan.Utility
             int num0 = Convert.ToInt32('0');
             c = Char.ToUpper(c);
             int num1 = Convert.ToInt32(c);
-            if ((num1 >= numA && num1 < (int)(numA + 6)))
+            if (num1 >= numA && num1 < numA + 6)
                 return true;
-            if (num1 >= num0 && num1 < (int)(num0 + 10))
+            if (num1 >= num0 && num1 < num0 + 10)
                 return true;
             return false;
         }

@@ -123,7 +123,7 @@ namespace Pridavan.Utility
             {
                 buff = new byte[len];
                 Array.Copy(mBuffer, mIndex, buff, 0, len);
-                mIndex += (int)len;
+                mIndex += len;
             }
 
             // Do we need to flip the bits?

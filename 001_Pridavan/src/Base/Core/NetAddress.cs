@@ -102,7 +102,7 @@ namespace Pridavan.Base.Core
         private void Initialise(IPAddress addr, int port)
         {
             this.Address = addr;
-            this.Port = (int)port;
+            this.Port = port;
         }
 
         /// <summary>
@@ -210,12 +210,7 @@ namespace Pridavan.Base.Core
         /// </summary>
         public static bool IsBroadcast(NetAddress addr)
         {
-            bool bs = false;
-
-            var bvs = addr.Address.GetAddressBytes();
-            bs = bvs[3] == 0xFF;
-
-            return bs;
+            return addr.Address.GetAddressBytes()[3] == 0xFF;
         }
     }
 }

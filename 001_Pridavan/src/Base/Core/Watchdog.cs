@@ -170,7 +170,7 @@ namespace Pridavan.Base.Core
                 m_task = PeriodicTask.Start(() => { this.CheckTimeout(); }
                                             , 1000
                                             , 0
-                                            , -1
+                                            , Timeout.Infinite
                                             , -1
                                             , false
                                             , m_cancel.Token

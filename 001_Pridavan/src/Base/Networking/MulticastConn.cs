@@ -53,7 +53,7 @@ namespace Pridavan.Base.Networking
 
         public void Close()
         {
-            ((IDisposable)this).Dispose();
+            Dispose();
         }
 
         private void Start()

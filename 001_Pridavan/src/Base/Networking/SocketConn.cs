@@ -55,7 +55,7 @@ namespace Pridavan.Base.Networking
             {
                 EndPoint remote = new IPEndPoint(IPAddress.Any, 0);
                 int read = mSocket.EndReceiveFrom(result, ref remote);
-                byte[] buff = ((byte[])result.AsyncState) as byte[];
+                byte[] buff = (byte[])result.AsyncState;
 
                 if (mHandler != null)
                 {
