@@ -87,10 +87,10 @@ namespace Module.Interface
 					var type = assembly.GetType(provider.Type.FullName);
 					var instance = Activator.CreateInstance(type);
 					// A type whose interface only matched by name fails the cast and is left out.
-					var module = instance as IEventConfig;
+					var config = instance as IEventConfig;
 
-					if (module != null)
-						mActiveConfigs.Add(module);
+					if (config != null)
+						mActiveConfigs.Add(config);
 				}
 				catch (Exception ex)
 				{
@@ -132,11 +132,11 @@ namespace Module.Interface
                     {
                         // Matches by interface name text, not type identity, because
                         // reflection-only types differ from the loaded IEventConfig type.
-                        var interfaces1 = type.FindInterfaces((t, c) => {
+                        var configInterfaces = type.FindInterfaces((t, c) => {
                             return t.ToString().Contains(c.ToString());
                         }, "Module.Interface.IEventConfig");
 
-                        if (interfaces1 != null && interfaces1.Length > 0)
+                        if (configInterfaces != null && configInterfaces.Length > 0)
                         {
                             mConfigs.Add(new ConfigAssembly()
                             {

@@ -26,8 +26,7 @@ namespace Module.Interface
                 using (var reader = XmlReader.Create(stream, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }))
                 {
                     // Returns null if the root element deserialises to a type that is not T.
-                    var retValue = serialiser.Deserialize(reader) as T;
-                    return retValue;
+                    return serialiser.Deserialize(reader) as T;
                 }
             }
             catch

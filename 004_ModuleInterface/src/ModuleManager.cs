@@ -30,7 +30,8 @@ namespace Module.Interface
         private List<IEventService> mActiveServices;
 
         /// <summary>
-        /// Live lists; entries may be null where a discovered type did not cast to the interface.
+        /// Live lists of the loaded modules and services; a discovered type that did not cast to
+        /// the interface is left out.
         /// </summary>
         public List<IEventModule> Modules
         {
@@ -119,10 +120,10 @@ namespace Module.Interface
 					var assembly = Assembly.LoadFile(provider.Dll);
 					var type = assembly.GetType(provider.Type.FullName);
 					var instance = Activator.CreateInstance(type);
-					var module = instance as IEventService;
+					var service = instance as IEventService;
 
-					if (module != null)
-						mActiveServices.Add(module);
+					if (service != null)
+						mActiveServices.Add(service);
 				}
 				catch (Exception ex)
 				{
@@ -162,11 +163,11 @@ namespace Module.Interface
                     {
                         // Name matching is required because reflection-only interface types are
                         // not identical to the loaded ones.
-                        var interfaces1 = type.FindInterfaces((t, c) => {
+                        var moduleInterfaces = type.FindInterfaces((t, c) => {
                             return t.ToString().Contains(c.ToString());
                         }, "Module.Interface.IEventModule");
 
-                        if (interfaces1 != null && interfaces1.Length > 0)
+                        if (moduleInterfaces != null && moduleInterfaces.Length > 0)
                         {
                             mModules.Add(new ModuleAssembly()
                             {
@@ -177,11 +178,11 @@ namespace Module.Interface
 
                         // Checked independently, so one type can be listed as both module and
                         // service.
-                        var interfaces2 = type.FindInterfaces((t, c) => {
+                        var serviceInterfaces = type.FindInterfaces((t, c) => {
                             return t.ToString().Contains(c.ToString());
                         }, "Module.Interface.IEventService");
 
-                        if (interfaces2 != null && interfaces2.Length > 0)
+                        if (serviceInterfaces != null && serviceInterfaces.Length > 0)
                         {
                             mServices.Add(new ModuleAssembly()
                             {
