@@ -166,7 +166,7 @@ namespace Module.Valvoro
 				// Item throws when no rule has this name, so the rule is added only when absent.
 				try
 				{
-					NetFwTypeLib.INetFwRule testrule = firewallPolicy.Rules.Item(firewallRule.Name);
+					firewallPolicy.Rules.Item(firewallRule.Name);
 				}
 				catch
 				{
