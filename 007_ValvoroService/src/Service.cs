@@ -75,7 +75,7 @@ namespace Valvoro.Service
                 //
                 // by default the config is in the common application data folder
                 //
-                string cmdLineConfigPath = Properties.Settings.Default.ConfigDirectory.Trim();
+                string configDirectory = Properties.Settings.Default.ConfigDirectory.Trim();
 
                 string prog_data_folder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
                 string appFolder = Path.Combine(prog_data_folder, @"Alvaro\ValvoroServer");
@@ -85,19 +85,19 @@ namespace Valvoro.Service
                 // An empty or whitespace-only ConfigDirectory setting falls back to the shared
                 // application data folder. Since the setting's default is an empty string, this
                 // folder is used unless the setting is overridden.
-                if (string.IsNullOrEmpty(cmdLineConfigPath))
+                if (string.IsNullOrEmpty(configDirectory))
                 {
-                    cmdLineConfigPath = appFolder;
+                    configDirectory = appFolder;
 
                     LOG.INFO("Using default Config Directory");
                 }
 
-                LOG.INFO("Config Directory = {0}", cmdLineConfigPath);
+                LOG.INFO("Config Directory = {0}", configDirectory);
 
                 // The server is only assigned once construction succeeds. If it throws, m_server
                 // stays null and OnStop calls Dispose on null; that exception is caught and logged
                 // there.
-                m_server = new EventServer(asiLocalServerAddress, asiAlarmServerAddress, cmdLineConfigPath);
+                m_server = new EventServer(asiLocalServerAddress, asiAlarmServerAddress, configDirectory);
             }
             catch (Exception ex)
             {
