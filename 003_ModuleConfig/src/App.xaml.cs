@@ -20,13 +20,13 @@ namespace Module.Config
         /// <summary>
         /// Kept in a static field so the mutex stays owned for as long as the process runs.
         /// </summary>
-        static Mutex m;
+        static Mutex m_mutex;
 
         static App()
         {
             /* 二重起動防止 */
             bool mutexWasCreated;
-            m = new Mutex(true, "awijwwsnswh08hyt54fde3-random-unique-id", out mutexWasCreated);
+            m_mutex = new Mutex(true, "awijwwsnswh08hyt54fde3-random-unique-id", out mutexWasCreated);
             if (!mutexWasCreated) System.Environment.Exit(0);
 
             /* ロゴ部分 */

@@ -263,8 +263,8 @@ namespace Module.Config.ViewModel.Modules
 
         private void UpdateAlarmCollection()
         {
-            string sss = string.Join(", ", m_avigilonNvrMonitor.Alarms);
-            System.Diagnostics.Debug.WriteLine("UpdateAlarmCollection(): " + sss);
+            string alarmNames = string.Join(", ", m_avigilonNvrMonitor.Alarms);
+            System.Diagnostics.Debug.WriteLine("UpdateAlarmCollection(): " + alarmNames);
             // Alarm changes can arrive off the UI thread, so the bound collection is only touched
             // through the dispatcher; clearing and refilling keeps the same instance the view is
             // bound to.
@@ -280,9 +280,9 @@ namespace Module.Config.ViewModel.Modules
 
                         string s = string.Join(", ", m_avigilonNvrMonitor.Alarms);
 
-                        foreach (string obj1 in m_avigilonNvrMonitor.Alarms)
+                        foreach (string alarm in m_avigilonNvrMonitor.Alarms)
                         {
-                            Alarms.Add(obj1);
+                            Alarms.Add(alarm);
                         }
                     }
                     catch (Exception e)

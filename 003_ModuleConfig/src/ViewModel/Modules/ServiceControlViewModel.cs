@@ -239,12 +239,12 @@ namespace Module.Config.ViewModel.Modules
 
             ShowLogFile = new RelayCommand(() =>
                                                {
-                                                    string shortThree =
+                                                    string logFileTemplate =
                                                        "%AllUsersProfile%/Alvaro/ValvoroServer/Log/log.txt";
                                                    // %AllUsersProfile% is expanded here so the path to
                                                    // the log file is specific to this machine.
                                                    string logFile =
-                                                       Environment.ExpandEnvironmentVariables(shortThree);                                                                                                      
+                                                       Environment.ExpandEnvironmentVariables(logFileTemplate);                                                                                                      
                                                    string notepad = Environment.SystemDirectory + "/notepad.exe";
                                                    try
                                                    {
