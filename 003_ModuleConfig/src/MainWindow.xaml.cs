@@ -46,7 +46,7 @@ namespace Module.Config
                 {
                     var openFileDialog = new OpenFileDialog { Multiselect = false, Filter = "Config File|*.cfg", DefaultExt = "cfg" };
 
-                    var result = openFileDialog.ShowDialog(this);
+                    openFileDialog.ShowDialog(this);
 
                     // The callback runs whether or not the user confirmed the dialog, and it
                     // receives FileName as it stands.
@@ -61,7 +61,7 @@ namespace Module.Config
                 {
                     var saveFileDialog = new SaveFileDialog { Filter = "Config File|*.cfg", DefaultExt = "cfg" };
 
-                    var result = saveFileDialog.ShowDialog(this);
+                    saveFileDialog.ShowDialog(this);
 
                     msg.Execute(saveFileDialog.FileName);
                 }

@@ -82,12 +82,12 @@ namespace Module.Config.Model
 
                     LOG.INFO("AvigilonNvrMonitor has logged into Avigilon NVR");
                 }
-                catch (Exception ex0)
+                catch
                 {
                     LOG.INFO("No Avigilon NVR was auto detected");
                 }
             }
-            catch (Exception ex)
+            catch
             {
                 // Construction never throws; every failure is only logged, leaving an object that
                 // may have no SDK instance or recorder.

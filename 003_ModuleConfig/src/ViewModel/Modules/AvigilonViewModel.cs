@@ -278,8 +278,6 @@ namespace Module.Config.ViewModel.Modules
                     {
                         Alarms.Clear();
 
-                        string s = string.Join(", ", m_avigilonNvrMonitor.Alarms);
-
                         foreach (string alarm in m_avigilonNvrMonitor.Alarms)
                         {
                             Alarms.Add(alarm);

@@ -402,7 +402,7 @@ namespace Module.Config.ViewModel.Modules
                                                           if (sensor != null)
                                                           {
                                                               sensor.Mapping.Add(map);
-                                                              bool result = m_state.SaveEventConfig(config);
+                                                              m_state.SaveEventConfig(config);
                                                           }
                                                       }
                                                   }
@@ -446,7 +446,7 @@ namespace Module.Config.ViewModel.Modules
                                               // keep-alive fields are discarded, and those fields
                                               // are refilled from the stored values.
                                               Sensor = sensor;
-                                              bool result = m_state.SaveEventConfig(config);
+                                              m_state.SaveEventConfig(config);
                                               m_sensor = sensor;
                                               Mapping = new ObservableCollection<RedMap>(m_sensor.Mapping);
                                           }                                          

@@ -401,7 +401,7 @@ namespace Module.Config.ViewModel.Modules
                                 m_config = m_state.LoadEventConfig();
                                 // Removes every stored sensor with the same node id from a fresh
                                 // load, then saves at once.
-                                var result = m_config.Sensors.RemoveAll(x => x.Node == sens.Node);
+                                m_config.Sensors.RemoveAll(x => x.Node == sens.Node);
                                 var save = m_state.SaveEventConfig(m_config);
                                 // The shown list is updated by reference, so only that exact
                                 // object leaves the view, and only once the removal is stored.
