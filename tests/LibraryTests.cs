@@ -234,13 +234,13 @@ namespace Valvoro.Tests
         {
             var watch = Stopwatch.StartNew();
             var runs = new List<long>();
-            Assert.True(PeriodicTask.Start(() => { lock (runs) runs.Add(watch.ElapsedMilliseconds); }, 50, 300, -1, 3).Wait(5000));
+            Assert.True(PeriodicTask.Start(() => { lock (runs) runs.Add(watch.ElapsedMilliseconds); }, 50, 300, Timeout.Infinite, 3).Wait(5000));
             Assert.Equal(3, runs.Count);
             Assert.True(runs[0] >= 300, "first run at " + runs[0]);
 
             int once = 0, never = 0;
             Assert.True(PeriodicTask.Start(() => Interlocked.Increment(ref once)).Wait(5000));
-            Assert.True(PeriodicTask.Start(() => Interlocked.Increment(ref never), 50, 0, -1, 0).Wait(5000));
+            Assert.True(PeriodicTask.Start(() => Interlocked.Increment(ref never), 50, 0, Timeout.Infinite, 0).Wait(5000));
             Assert.Equal(1, once);
             Assert.Equal(0, never);
         }
@@ -254,7 +254,7 @@ namespace Valvoro.Tests
 
             int cancelled = 0;
             var cancel = new CancellationTokenSource();
-            Task task = PeriodicTask.Start(() => Interlocked.Increment(ref cancelled), 50, 0, -1, -1, false, cancel.Token);
+            Task task = PeriodicTask.Start(() => Interlocked.Increment(ref cancelled), 50, 0, Timeout.Infinite, -1, false, cancel.Token);
             Thread.Sleep(300);
             cancel.Cancel();
             Assert.ThrowsAny<Exception>(() => task.Wait(5000));

@@ -49,7 +49,7 @@ namespace Module.Config.Model
                 },
                     30000,   // 30 sec
                     0,
-                    -1,
+                    System.Threading.Timeout.Infinite,
                     -1
                 );
             }
