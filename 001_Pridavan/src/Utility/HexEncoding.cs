@@ -131,10 +131,10 @@ namespace Pridavan.Utility
             int numA = Convert.ToInt32('A');
             int num0 = Convert.ToInt32('0');
             c = Char.ToUpper(c);
-            int num1 = Convert.ToInt32(c);
-            if (num1 >= numA && num1 < numA + 6)
+            int numC = Convert.ToInt32(c);
+            if (numC >= numA && numC < numA + 6)
                 return true;
-            if (num1 >= num0 && num1 < num0 + 10)
+            if (numC >= num0 && numC < num0 + 10)
                 return true;
             return false;
         }
