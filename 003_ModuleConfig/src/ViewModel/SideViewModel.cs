@@ -36,11 +36,11 @@ namespace Module.Config.ViewModel
             get { return m_selectedNode; }
             set
             {
-                var temp = m_selectedNode;
+                var oldValue = m_selectedNode;
                 m_selectedNode = value;
                 // The final true broadcasts the selection through the Messenger; SensorViewModel
                 // listens for the "SelectedNode" property name.
-                RaisePropertyChanged<object>("SelectedNode", temp, m_selectedNode, true);
+                RaisePropertyChanged<object>("SelectedNode", oldValue, m_selectedNode, true);
             }
         }
 

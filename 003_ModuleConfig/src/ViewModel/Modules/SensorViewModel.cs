@@ -128,12 +128,12 @@ namespace Module.Config.ViewModel.Modules
                 {
                     // The old value is kept so the broadcast message carries both the old and the
                     // new collection.
-                    var temp = m_alarms;
+                    var oldValue = m_alarms;
                     m_alarms = value;
                     // The final true broadcasts the change through the Messenger, and this view
                     // model also listens for that message; the Sender check in the listener keeps
                     // it from reapplying its own change.
-                    RaisePropertyChanged("Alarms", temp, m_alarms, true);                    
+                    RaisePropertyChanged("Alarms", oldValue, m_alarms, true);                    
                 }
                 catch (Exception ex)
                 {
