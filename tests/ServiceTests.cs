@@ -63,7 +63,7 @@ $@"<RedConfig>
         static string[] RunService(string protocol, int port, Func<Action<string>> connect)
         {
             string here = Path.GetDirectoryName(typeof(ServiceTests).Assembly.Location);
-            string built = Path.GetFullPath(Path.Combine(here, "../../../../007_ValvoroService/bin",
+            string built = Path.GetFullPath(Path.Combine(here, "../../../../ValvoroService/bin",
                                                          new DirectoryInfo(here).Parent.Name, "net48"));
             string dir = NewFolder();
             foreach (string file in Directory.GetFiles(built).Where(f => !f.EndsWith("AvigilonDotNet.Record.txt")))
