@@ -226,7 +226,7 @@ namespace Module.AvigilonService
             {
                 try
                 {
-                    ((IDisposable)m_acc).Dispose();
+                    m_acc.Dispose();
                 }
                 catch { }
                 finally
