@@ -151,7 +151,7 @@ namespace Module.Valvoro
 				string strPort = System.Text.RegularExpressions.Regex.Replace(m_config.BindIPAndPort, @"^[^:]+:(\d+)", "$1");
 
 				int port;
-				bool res = int.TryParse(strPort, out port);
+				int.TryParse(strPort, out port);
 
 				NetFwTypeLib.INetFwRule firewallRule = (NetFwTypeLib.INetFwRule)Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FWRule"));
 				NetFwTypeLib.INetFwPolicy2 firewallPolicy = (NetFwTypeLib.INetFwPolicy2)Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FwPolicy2"));
