@@ -450,8 +450,8 @@ namespace Module.Config.ViewModel.Modules
             // The check reads ListenPort, not its own argument; the argument is only tested for
             // null or empty.
             var gotInt = Int32.TryParse(ListenPort.Trim(), out val);
-            // Port 0 is accepted; the upper limit 65535 is the largest TCP and UDP port.
-            if (!gotInt || val < 0 || val > 65535)
+            // Port 0 is accepted; the upper limit is the largest TCP and UDP port.
+            if (!gotInt || val < 0 || val > System.Net.IPEndPoint.MaxPort)
             {
                 return false;
             }
