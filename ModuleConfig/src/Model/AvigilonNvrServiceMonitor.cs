@@ -177,13 +177,7 @@ namespace Module.Config.Model
 
                         // This gets called only one time right after login. New alarms will come in as they are added
                         // on the NVR. (AlarmAdd event will be fired.)
-                        this.m_alarms.Clear();
-                        foreach (var alarm in m_nvr.Alarms)
-                        {
-                            // The first alarm seen for each name is kept, as in m_nvr_AlarmAdd.
-                            if (!m_alarms.ContainsKey(alarm.Name))
-                                m_alarms.Add(alarm.Name, alarm);
-                        }
+                        FillAlarms();
 
                         nvrFound = true;
                         break;
@@ -241,6 +235,20 @@ namespace Module.Config.Model
             }
         }
 
+        /// <summary>
+        /// Rebuilds the dictionary from the current recorder's alarm list; of alarms that share a
+        /// name, the first one seen is kept, as in m_nvr_AlarmAdd.
+        /// </summary>
+        private void FillAlarms()
+        {
+            this.m_alarms.Clear();
+            foreach (var alarm in m_nvr.Alarms)
+            {
+                if (!m_alarms.ContainsKey(alarm.Name))
+                    m_alarms.Add(alarm.Name, alarm);
+            }
+        }
+
         // nvrReady after login
         private void m_nvr_NvrReady(bool value)
         {
@@ -282,13 +290,7 @@ namespace Module.Config.Model
                 // Removal rebuilds the dictionary from the recorder's full alarm list instead of
                 // deleting one entry, because entries are keyed by name and the event supplies
                 // only a uuid.
-                this.m_alarms.Clear();
-                foreach (var alarm in m_nvr.Alarms)
-                {
-                    // The first alarm seen for each name is kept, as in m_nvr_AlarmAdd.
-                    if (!m_alarms.ContainsKey(alarm.Name))
-                        m_alarms.Add(alarm.Name, alarm);
-                }
+                FillAlarms();
                 // Raised after every rebuild, even when the resulting list is unchanged.
                 if (OnAlarmsChanged != null) OnAlarmsChanged(this.Alarms);
             }
